@@ -179,7 +179,21 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
     }
 
     // Deflate-compressed RGBA pixel data, in base 64: name|width|height|data.
-    static readonly string[] SpriteData;
+    // Each sprite here is a blank, transparent 32x32 placeholder.
+    static readonly string[] SpriteData =
+    {
+        "sun|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "moon|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "cloud|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "rain|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "snow|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "ash|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "thunder|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "fog|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "boat|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "wave|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "serp_body|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "serp_head|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "hero0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "hero1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "spark|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "boss0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "boss1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_eikthyr0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "b_eikthyr1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_elder0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_elder1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "b_bonemass0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_bonemass1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_moder0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "b_moder1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_yagluth0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_yagluth1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "b_queen0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_queen1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=", "b_fader0|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+        "b_fader1|32|32|7cEBDQAAAMKg909tDwcUAAAA8G4=",
+    };
 
     /// <summary>
     /// Returns the still texture unless the name has a set of two or more frames. Otherwise it
