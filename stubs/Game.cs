@@ -58,8 +58,8 @@ public class EnvMan
 {
     public static EnvMan instance;
 
-    public long m_environmentDuration = 666;
-    public long m_dayLengthSec = 1800;
+    public long m_environmentDuration;
+    public long m_dayLengthSec;
     public Dictionary<Biome, List<EnvEntry>> m_biomeEnvironments = new Dictionary<Biome, List<EnvEntry>>();
     // The environment that a boss event forces, or empty.
     public string m_environmentOverride = "";
