@@ -856,6 +856,8 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
         int size = style.fontSize;
         if (!string.IsNullOrEmpty(text))
         {
+            // Measured upper-cased, because that is how DrawShadowed draws it.
+            text = text.ToUpper();
             float widest = 0;
             if (style.wordWrap)
             {
