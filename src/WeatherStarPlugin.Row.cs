@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 public partial class WeatherStarPlugin : BaseUnityPlugin
 {

@@ -305,8 +305,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.SceneManagement
-{
-    public static class SceneManager { }
-}
