@@ -327,10 +327,10 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
         }
         else if (name == "fog")
         {
-            float day = Mathf.Sin(now * 0.7f) * 1.2f * ps;
+            float drift = Mathf.Sin(now * 0.7f) * 1.2f * ps;
             // The top 20 rows drift side to side as one piece, while rows 20 to 32 pan sideways at
             // 3 sprite pixels per second; on the lit pass their alpha pulses between 0.5 and 1.
-            Part(t, new Rect(x + day, y, size, 20 * ps), 0, 20);
+            Part(t, new Rect(x + drift, y, size, 20 * ps), 0, 20);
             if (!shadow) GUI.color = new Color(1f, 1f, 1f, 0.75f + Mathf.Sin(now * 1.4f) * 0.25f);
             DrawScrollPart(t, x, y, size, 20, 3.0f, 0f, true);
         }
@@ -338,11 +338,11 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
         {
             // The top 21 rows bob as the cloud and rows 21 to 32 scroll downward; rain falls
             // straight at 16 sprite pixels per second, while snow at 5 and ash at 3 sway.
-            float day = Mathf.Sin(now * 1.6f) * 0.5f * ps;
-            Part(t, new Rect(x, y + day, size, 21 * ps), 0, 21); // the cloud
+            float bob = Mathf.Sin(now * 1.6f) * 0.5f * ps;
+            Part(t, new Rect(x, y + bob, size, 21 * ps), 0, 21); // the cloud
             float speed = name == "rain" ? 16f : name == "snow" ? 5f : 3f;
-            float sway_ = name == "rain" ? 0f : 1.2f;
-            DrawScrollPart(t, x, y, size, 21, speed, sway_, false);
+            float sway = name == "rain" ? 0f : 1.2f;
+            DrawScrollPart(t, x, y, size, 21, speed, sway, false);
         }
         else if (name == "thunder")
         {
@@ -704,19 +704,19 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
         for (int i = 0; i < 6; i++) predicted[i] = PredictWeather(env, period + i, sector, ashlands, deepNorth);
 
         // Seven-day outlook: the weather at noon and late at night of each day.
-        long dayPart = (long)(now / dayLength);
-        // dayPart is the index of the current day. Each day is sampled at half the day and at 0.92
+        long dayIndex = (long)(now / dayLength);
+        // dayIndex is the current day, counted from 0. Each day is sampled at half the day and at 0.92
         // of it, clamped to now so that times already past today use the current period. With
         // dayLength 1800 and now 2000, day 0's noon is 2700 and its night sample is 3456.
         int today = env.GetDay();
         for (int d = 0; d < 7; d++)
         {
-            double dayStart = (dayPart + d) * (double)dayLength;
+            double dayStart = (dayIndex + d) * (double)dayLength;
             double noon = Math.Max(dayStart + dayLength * 0.5, now);
-            double midnight = Math.Max(dayStart + dayLength * 0.92, now);
+            double lateEvening = Math.Max(dayStart + dayLength * 0.92, now);
             // (long)noon is cast before the integer division, which gives a whole period index.
             string dayW = PredictWeather(env, (long)noon / periodSeconds, sector, ashlands, deepNorth);
-            string nightW = PredictWeather(env, (long)midnight / periodSeconds, sector, ashlands, deepNorth);
+            string nightW = PredictWeather(env, (long)lateEvening / periodSeconds, sector, ashlands, deepNorth);
             extLabel[d] = d == 0 ? "Today" : "Day " + (today + d);
             extDayIcon[d] = SpriteFor(dayW, IsNight(noon, dayLength));
             extDayName[d] = Short(Friendly(dayW));
@@ -786,7 +786,7 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
     // Predicts the weather for a period the way EnvMan does: seed Random with the period,
     // pick a weighted environment, then apply the Ashlands and Deep North overrides.
     // Random's state is saved and restored so the game's own draws are not disturbed.
-    string PredictWeather(EnvMan env, long period, BiomeSector biome, bool ashlands, bool deepNorth)
+    string PredictWeather(EnvMan env, long period, BiomeSector sector, bool ashlands, bool deepNorth)
     {
         // The period is cast to int for the seed. The finally block restores the random state even
         // on the "?" return or an exception. In the override loop a later matching entry wins, and
@@ -795,18 +795,18 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
         try
         {
             UnityEngine.Random.InitState((int)period);
-            List<EnvEntry> available = env.GetAvailableEnvironments(biome);
+            List<EnvEntry> available = env.GetAvailableEnvironments(sector);
             if (available == null || available.Count == 0) return "?";
             // SelectWeightedEnvironment is private, so it is called by reflection with the list as
             // its only argument, right after seeding.
-            EnvSetup env_ = Traverse.Create(env).Method("SelectWeightedEnvironment", new object[] { available })
+            EnvSetup picked = Traverse.Create(env).Method("SelectWeightedEnvironment", new object[] { available })
                 .GetValue<EnvSetup>();
             foreach (EnvEntry e in available)
             {
-                if (e.m_ashlandsOverride && ashlands) env_ = e.m_env;
-                if (e.m_deepnorthOverride && deepNorth) env_ = e.m_env;
+                if (e.m_ashlandsOverride && ashlands) picked = e.m_env;
+                if (e.m_deepnorthOverride && deepNorth) picked = e.m_env;
             }
-            return env_ != null ? env_.m_name : "?";
+            return picked != null ? picked.m_name : "?";
         }
         finally { UnityEngine.Random.state = old; }
     }
