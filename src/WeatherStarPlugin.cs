@@ -648,7 +648,7 @@ public partial class WeatherStarPlugin : BaseUnityPlugin
 
     bool autoShown; // only hide on clear if the panel put itself up
 
-    // Call it from Update(), before you draw the panel.
+    // Called from Update(), before the panel is drawn.
     void CheckOverride()
     {
         // This detects edges: bossStart and auto-show happen only when an override appears, while
